@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Web;
 using Syromex.DrFone.Common.GATracker;
+using NativeTracker = Syromex.DrFone.Common.DataTracker.DataTracker;
 using Xunit;
 
 namespace Trackers.Tests
@@ -62,6 +65,85 @@ namespace Trackers.Tests
                 Assert.Equal("act", fields["ea"]);
                 Assert.Null(fields["ev"]);
             }
+        }
+
+        [Fact]
+        public void InitWritesInitAndBaseInfo()
+        {
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+
+            string[] lines = Log();
+            Assert.Equal("init\tbrandX", lines[0]);
+            string[] baseInfo = lines[1].Split('\t');
+            Assert.Equal(14, baseInfo.Length);
+            Assert.Equal(new[] { "base", "UA-1", "3001", "1.2.3" }, baseInfo.Take(4));
+            Assert.Equal(new[] { "en", "Windows" }, baseInfo.Skip(6).Take(2));
+            Assert.Equal(Environment.Is64BitOperatingSystem ? "64" : "32", baseInfo[9]);
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Assert.InRange(long.Parse(baseInfo[11]), now - 60, now + 60);
+        }
+
+        [Fact]
+        public void WSTrackEventWritesLabelOrValuesAndZero()
+        {
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+
+            GATracker.Instance.WSTrackEvent("c", "a", "lab", 5);
+            GATracker.Instance.WSTrackEvent("c", "a", new Dictionary<string, string> { { "a", "1" }, { "b", "2" } });
+            GATracker.Instance.WSTrackEvent("c", "a", new Dictionary<string, string>());
+
+            Assert.Equal(new[] { "event\tc\ta\tlab\t0", "event\tc\ta\t{\"a\":\"1\",\"b\":\"2\"}\t0", "event\tc\ta\t\t0" }, Log().Skip(2));
+        }
+
+        [Fact]
+        public void WsTrackAddExtraDataWritesExt()
+        {
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+
+            GATracker.Instance.WsTrackAddExtraData("k", "v");
+
+            Assert.Equal("ext\tk\tv", Log()[2]);
+        }
+
+        [Fact]
+        public void ClientSignIsTheNativeOneElseTheMachineOne()
+        {
+            string id = File.ReadAllText("/etc/machine-id").Trim().ToUpperInvariant();
+            string machineSign = "{" + id.Substring(0, 8) + "-" + id.Substring(8, 4) + "-" + id.Substring(12, 4) + "-" + id.Substring(16, 4) + "-" + id.Substring(20, 12) + "}";
+
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+            Assert.Equal(File.ReadAllText(Path.Combine(dir, "clientsign")), GATracker.Instance.ClientSign);
+            GATracker.Instance.stop();
+
+            File.WriteAllText(Path.Combine(dir, "clientsign"), "{AB-12}!");
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+            Assert.Equal(machineSign, GATracker.Instance.ClientSign);
+            GATracker.Instance.stop();
+
+            var tracker = new NativeTracker("UA-1", 3001, "1.2.3.4", "en", dir, "brandX");
+            Assert.Equal(machineSign, tracker.ClientSign);
+            Assert.True(tracker.IsGarbageCheck("{AB-12}\u00e9"));
+            Assert.False(tracker.IsGarbageCheck("{AB-12}"));
+            Assert.False(tracker.IsGarbageCheck(""));
+        }
+
+        [Fact]
+        public void StopWritesStopAndALaterInitStartsAgain()
+        {
+            GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
+
+            GATracker.Instance.stop();
+            Assert.Equal("stop", Log().Last());
+
+            GATracker.Init("UA-1", "app", "App", "1.2", "en", 3001, dir, "brandX");
+            string[] lines = Log();
+            Assert.Equal(new[] { "init", "base", "stop", "init", "base" }, lines.Select(line => line.Split('\t')[0]));
+            Assert.Equal("9.0.0", lines[4].Split('\t')[3]);
+        }
+
+        private string[] Log()
+        {
+            return File.ReadAllLines(Path.Combine(dir, "data_api.log"));
         }
 
         private static Task<NameValueCollection> ReceiveHit(HttpListener listener)
