@@ -137,12 +137,13 @@ namespace Syromex.DrFone.Common.DataTracker
         public static string GetClientsign()
         {
             string clientsign = string.Empty;
+            IntPtr pStr = IntPtr.Zero;
             try
             {
                 // Must match the len passed to get_clientsign, since the scan below reads until it
                 // finds a zero byte.
                 int size = 1024;
-                IntPtr pStr = Marshal.AllocHGlobal(size);
+                pStr = Marshal.AllocHGlobal(size);
                 get_clientsign(pStr, size, false);
                 List<byte> bytesList = new List<byte>();
                 int m = 0;
@@ -162,16 +163,15 @@ namespace Syromex.DrFone.Common.DataTracker
                   // Bytes are gathered first and decoded once, so multi-byte UTF-8 sequences are
                   // not split.
                   clientsign = Encoding.UTF8.GetString(bytesList.ToArray(), 0, bytesList.Count);
-
-
-                // The free is inside the try, so an exception before this point leaves the buffer
-                // allocated.
-                if (pStr != IntPtr.Zero)
-                    Marshal.FreeHGlobal(pStr); 
             }
             catch (Exception ex)
             {
                 Trace.WriteLine("[data_event]---GetClientsign Exception" + ex.Message);
+            }
+            finally
+            {
+                if (pStr != IntPtr.Zero)
+                    Marshal.FreeHGlobal(pStr); 
             }
 
             return clientsign;

@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
 using System.Web;
 using Syromex.DrFone.Common.GATracker;
@@ -128,6 +131,25 @@ namespace Trackers.Tests
         }
 
         [Fact]
+        public void ClientSignFreesItsBufferWhenTheNativeCallFails()
+        {
+            Type type = new LibrariesMissingContext().LoadFromAssemblyPath(typeof(NativeTracker).Assembly.Location).GetType(typeof(NativeTracker).FullName);
+            object tracker = Activator.CreateInstance(type, "UA-1", 3001, "1.2.3.4", "en", dir, "brandX");
+            PropertyInfo clientSign = type.GetProperty("ClientSign");
+            Assert.Equal("", clientSign.GetValue(tracker));
+
+            // Each failing access would otherwise lose a 1024-byte buffer, about 50 MB in all.
+            GC.Collect(2, GCCollectionMode.Aggressive, true, true);
+            long before = Environment.WorkingSet;
+            for (int i = 0; i < 50000; i++)
+            {
+                clientSign.GetValue(tracker);
+            }
+            GC.Collect(2, GCCollectionMode.Aggressive, true, true);
+            Assert.InRange(Environment.WorkingSet - before, long.MinValue, 25 << 20);
+        }
+
+        [Fact]
         public void StopWritesStopAndALaterInitStartsAgain()
         {
             GATracker.Init("UA-1", "app", "App", "1.2.3.4", "en", 3001, dir, "brandX");
@@ -139,6 +161,18 @@ namespace Trackers.Tests
             string[] lines = Log();
             Assert.Equal(new[] { "init", "base", "stop", "init", "base" }, lines.Select(line => line.Split('\t')[0]));
             Assert.Equal("9.0.0", lines[4].Split('\t')[3]);
+        }
+
+        /// <summary>
+        /// Loads the tracker again with both native libraries bound to the host program, which
+        /// holds neither one's entry points.
+        /// </summary>
+        private class LibrariesMissingContext : AssemblyLoadContext
+        {
+            protected override IntPtr LoadUnmanagedDll(string unmanagedDllName)
+            {
+                return NativeLibrary.GetMainProgramHandle();
+            }
         }
 
         private string[] Log()
