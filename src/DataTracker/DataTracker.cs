@@ -57,7 +57,7 @@ namespace Syromex.DrFone.Common.DataTracker
         /// </summary>
         public void StopDataCollect()
         {
-            DataTrackerHelper.StopDataCollct();
+            DataTrackerHelper.StopDataCollect();
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace Syromex.DrFone.Common.DataTracker
             }
         }
 
-        public static void StopDataCollct()
+        public static void StopDataCollect()
         {
             try
             {
