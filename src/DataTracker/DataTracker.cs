@@ -187,11 +187,9 @@ namespace Syromex.DrFone.Common.DataTracker
                     }
                     //1970年1月1日
                     long TICKS_AT_EPOCH = 621355968000000000L;
-                    //10000000
-                    long TICKS_PER_SECOND = 10000000L;
                     // Seconds since the Unix epoch; e.g. a tick of 621355968000000000 + 10000000
                     // gives 1. The int cast overflows after 2038.
-                    return (int)((tick - TICKS_AT_EPOCH) / TICKS_PER_SECOND);
+                    return (int)((tick - TICKS_AT_EPOCH) / TimeSpan.TicksPerSecond);
                 }
                 catch (Exception)
                 { }
