@@ -113,13 +113,11 @@ namespace Syromex.DrFone.Common.DataTracker
         {
             get
             {
-                string ip = string.Empty;
                 try
                 {
                     // Takes the first resolved address, which may be IPv6 or a loopback; any
                     // failure yields "unknown".
-                    ip = Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString();
-                    return ip;
+                    return Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString();
                 }
                 catch
                 {
@@ -258,7 +256,6 @@ namespace Syromex.DrFone.Common.DataTracker
         /// </summary>
         public bool IsGarbageCheck(string guid)
         {
-            var isGarbage = false;
             foreach (var c in guid)
             {
                 if (
@@ -267,14 +264,13 @@ namespace Syromex.DrFone.Common.DataTracker
                   (c >= 'A' && c <= 'Z') ||
                   c == '-' || c == '{' || c == '}')
                 {
-                    isGarbage = false;
                     continue;
                 }
 
                 return true;
             }
 
-            return isGarbage;
+            return false;
         }
     }
 }
